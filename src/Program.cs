@@ -74,9 +74,7 @@ namespace ZenteLin.Client {
                 bool isLocalHost = serverIp.Equals("127.0.0.1") || serverIp.Equals("localhost", StringComparison.OrdinalIgnoreCase);
                 WebSocketBridge bridge = null;
                 int gamePortInt = 8011;
-                // TryParse writes 0 into gamePortInt when GamePort is not a whole number, so the
-                // 8011 set just above does not survive a bad value; the bridge then gets port 0.
-                int.TryParse(gamePort, out gamePortInt);
+                if (!int.TryParse(gamePort, out gamePortInt)) gamePortInt = 8011;
                 
                 if (!isLocalHost) {
                     bridge = new WebSocketBridge(gamePortInt, serverIp, Log);
