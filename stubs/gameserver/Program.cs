@@ -9,6 +9,7 @@ using System.Security.Cryptography.X509Certificates;
 using System.Text;
 
 string host = args[0];
+var address = IPAddress.Parse(host);
 int port = int.Parse(args[1]);
 
 // A subject of its own each start: cert-sync files certificates by subject in Mono's store, and one
@@ -17,14 +18,14 @@ var request = new CertificateRequest($"CN={host}, OU={Guid.NewGuid()}", RSA.Crea
 var names = new SubjectAlternativeNameBuilder();
 // Mono's TLS wants a DNS entry with the address's text beside the IP entry.
 names.AddDnsName(host);
-names.AddIpAddress(IPAddress.Parse(host));
+names.AddIpAddress(address);
 request.CertificateExtensions.Add(names.Build());
 var cert = request.CreateSelfSigned(DateTimeOffset.Now.AddDays(-1), DateTimeOffset.Now.AddDays(30));
 File.WriteAllText(args[2], cert.ExportCertificatePem());
 
 var builder = WebApplication.CreateBuilder();
 builder.Logging.ClearProviders();
-builder.WebHost.ConfigureKestrel(o => o.Listen(IPAddress.Parse(host), port, l => l.UseHttps(cert)));
+builder.WebHost.ConfigureKestrel(o => o.Listen(address, port, l => l.UseHttps(cert)));
 var app = builder.Build();
 app.UseWebSockets();
 app.Run(async context => {

@@ -1,6 +1,6 @@
 // Stand-in for the Pale Moon browser that the launcher starts from runtime/palemoon.exe; it is a host
-// program and is not rebuilt. It prints the arguments it was started with, each in quotes, then does what the game
-// page's Flash client does: each line of standard input goes over one TCP connection to
+// program and is not rebuilt. It prints the arguments it was started with, each in quotes, then does
+// what the game page's Flash client does: each line of standard input goes over one TCP connection to
 // 127.0.0.1:GAME_PORT (default 8011) and the reply is printed. It exits at the end of its input.
 using System;
 using System.IO;
