@@ -1,11 +1,7 @@
 using System;
 using System.IO;
-using System.Runtime;
 using System.Diagnostics;
 using System.Windows.Forms;
-using System.Net.Sockets;
-using System.Security.Cryptography;
-using System.Threading;
 using System.Runtime.InteropServices;
 
 namespace ZenteLin.Client {
