@@ -44,8 +44,7 @@ namespace ZenteLin.Client {
 
                 if (File.Exists(configPath)) {
                     Log($"Parsing config.ini: {configPath}");
-                    string[] lines = File.ReadAllLines(configPath);
-                    foreach (var line in lines) {
+                    foreach (var line in File.ReadAllLines(configPath)) {
                         string trimmed = line.Trim();
                         // Comment lines and lines without '=' are skipped. Split with a limit of 2
                         // keeps any '=' inside the value, and unknown keys are ignored.
@@ -63,13 +62,12 @@ namespace ZenteLin.Client {
                     Log("config.ini not found, using default configuration");
                 }
 
-                string cleanHost = serverHost.Replace("https://", "").Replace("http://", "");
-                string serverIp = cleanHost.TrimEnd('/');
+                string serverIp = serverHost.Replace("https://", "").Replace("http://", "").TrimEnd('/');
 
                 // 1. Start WebSocket Bridge ONLY if serverIp is not localhost (remote online setup)
                 bool isLocalHost = serverIp.Equals("127.0.0.1") || serverIp.Equals("localhost", StringComparison.OrdinalIgnoreCase);
                 WebSocketBridge bridge = null;
-                int gamePortInt = 8011;
+                int gamePortInt;
                 if (!int.TryParse(gamePort, out gamePortInt)) gamePortInt = 8011;
                 
                 if (!isLocalHost) {
@@ -135,8 +133,7 @@ namespace ZenteLin.Client {
                             File.Delete(sessionCp);
                             Log("Cleaned sessionCheckpoints.json");
                         }
-                        string[] sessionStores = Directory.GetFiles(profilePath, "sessionstore*");
-                        foreach (var ss in sessionStores) {
+                        foreach (var ss in Directory.GetFiles(profilePath, "sessionstore*")) {
                             // Each session file is deleted on its own, so a locked file does not
                             // stop the rest from being removed.
                             try {
@@ -208,7 +205,7 @@ namespace ZenteLin.Client {
 
                 Log("Launcher finished successfully.");
             } catch (Exception ex) {
-                Log($"CRITICAL ERROR: {ex.ToString()}");
+                Log($"CRITICAL ERROR: {ex}");
                 MessageBox.Show("เกิดข้อผิดพลาดในการเปิดตัวเกม:\n" + ex.Message + "\n\nกรุณาตรวจสอบว่ามีโปรแกรม Pale Moon เปิดค้างอยู่หรือไม่", "dalsanex Online (The Empire of Eternity)", MessageBoxButtons.OK, MessageBoxIcon.Error);
             }
         }
