@@ -64,7 +64,7 @@ namespace ZenteLin.Client {
 
                 string serverIp = serverHost.Replace("https://", "").Replace("http://", "").TrimEnd('/');
 
-                // 1. Start WebSocket Bridge ONLY if serverIp is not localhost (remote online setup)
+                // Start WebSocket Bridge ONLY if serverIp is not localhost (remote online setup)
                 bool isLocalHost = serverIp.Equals("127.0.0.1") || serverIp.Equals("localhost", StringComparison.OrdinalIgnoreCase);
                 WebSocketBridge bridge = null;
                 int gamePortInt;
@@ -77,7 +77,7 @@ namespace ZenteLin.Client {
                     Log("LocalHost mode detected. Native direct socket mode active.");
                 }
 
-                // 2. Locate Pale Moon runtime
+                // Locate Pale Moon runtime
                 string runtimePath = Path.Combine(appDir, "runtime", "palemoon.exe");
                 Log($"Checking local runtimePath: {runtimePath} (Exists: {File.Exists(runtimePath)})");
                 // Runtime lookup order: the runtime folder beside the launcher, then a sibling
@@ -107,7 +107,7 @@ namespace ZenteLin.Client {
                     return;
                 }
 
-                // 3. Clean profile and stale locks
+                // Clean profile and stale locks
                 string profilePath = Path.Combine(appDir, "profile");
                 Log($"Checking local profilePath: {profilePath} (Exists: {Directory.Exists(profilePath)})");
                 if (!Directory.Exists(profilePath)) {
@@ -146,7 +146,7 @@ namespace ZenteLin.Client {
                     }
                 }
 
-                // 4. Determine game URL
+                // Determine game URL
                 string gameUrl;
                 // Any ServerHost containing "online" forces https on the default port and ignores
                 // WebPort. Ports 80 and 443 also use https with no port in the address, so a
@@ -158,7 +158,7 @@ namespace ZenteLin.Client {
                 }
                 Log($"Target Game URL: {gameUrl}");
 
-                // 5. Launch Pale Moon
+                // Launch Pale Moon
                 ProcessStartInfo psi = new ProcessStartInfo();
                 psi.FileName = runtimePath;
                 
