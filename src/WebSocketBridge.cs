@@ -149,7 +149,7 @@ namespace ZenteLin.Client
                 // Two-way relay loops
                 CancellationTokenSource combinedCts = CancellationTokenSource.CreateLinkedTokenSource(token);
 
-                Task t1 = Task.Run(async () => // Flash -> WebSocket
+                Task tcpToWs = Task.Run(async () => // Flash -> WebSocket
                 {
                     try
                     {
@@ -168,7 +168,7 @@ namespace ZenteLin.Client
                     finally { combinedCts.Cancel(); }
                 });
 
-                Task t2 = Task.Run(async () => // WebSocket -> Flash
+                Task wsToTcp = Task.Run(async () => // WebSocket -> Flash
                 {
                     try
                     {
@@ -193,7 +193,7 @@ namespace ZenteLin.Client
                 // Returns when either relay ends; both relays cancel the shared linked token in
                 // their finally, so the other loop stops too, and leaving the using blocks then
                 // disposes the socket and the TCP client.
-                await Task.WhenAny(t1, t2);
+                await Task.WhenAny(tcpToWs, wsToTcp);
                 log("Session stream ended. Closing connection.");
             }
         }
