@@ -133,12 +133,12 @@ namespace ZenteLin.Client {
                             File.Delete(sessionCp);
                             Log("Cleaned sessionCheckpoints.json");
                         }
-                        foreach (var ss in Directory.GetFiles(profilePath, "sessionstore*")) {
+                        foreach (var sessionStore in Directory.GetFiles(profilePath, "sessionstore*")) {
                             // Each session file is deleted on its own, so a locked file does not
                             // stop the rest from being removed.
                             try {
-                                File.Delete(ss);
-                                Log($"Cleaned {Path.GetFileName(ss)}");
+                                File.Delete(sessionStore);
+                                Log($"Cleaned {Path.GetFileName(sessionStore)}");
                             } catch { }
                         }
                     } catch (Exception ex) {
