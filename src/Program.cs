@@ -62,16 +62,16 @@ namespace ZenteLin.Client {
                     Log("config.ini not found, using default configuration");
                 }
 
-                string serverIp = serverHost.Replace("https://", "").Replace("http://", "").TrimEnd('/');
+                string serverAddress = serverHost.Replace("https://", "").Replace("http://", "").TrimEnd('/');
 
-                // Start WebSocket Bridge ONLY if serverIp is not localhost (remote online setup)
-                bool isLocalHost = serverIp.Equals("127.0.0.1") || serverIp.Equals("localhost", StringComparison.OrdinalIgnoreCase);
+                // Start WebSocket Bridge ONLY if serverAddress is not localhost (remote online setup)
+                bool isLocalHost = serverAddress.Equals("127.0.0.1") || serverAddress.Equals("localhost", StringComparison.OrdinalIgnoreCase);
                 WebSocketBridge bridge = null;
                 int gamePortInt;
                 if (!int.TryParse(gamePort, out gamePortInt)) gamePortInt = 8011;
                 
                 if (!isLocalHost) {
-                    bridge = new WebSocketBridge(gamePortInt, serverIp, Log);
+                    bridge = new WebSocketBridge(gamePortInt, serverAddress, Log);
                     bridge.Start();
                 } else {
                     Log("LocalHost mode detected. Native direct socket mode active.");
@@ -100,7 +100,7 @@ namespace ZenteLin.Client {
 
                 if (!File.Exists(runtimePath)) {
                     Log("ERROR: runtime/palemoon.exe not found anywhere!");
-                    MessageBox.Show("ไม่พบไฟล์แกนหลักไมโครไคลเอนต์ (runtime/palemoon.exe)!\n\nกรุณาตรวจสอบว่าได้ทำการแตกไฟล์ ZIP ทั้งหมดเรียบร้อยแล้ว หรือดาวน์โหลดตัวเกมเวอร์ชันสมบูรณ์จาก:\nhttps://" + serverIp + "/download/", gameTitle, MessageBoxButtons.OK, MessageBoxIcon.Error);
+                    MessageBox.Show("ไม่พบไฟล์แกนหลักไมโครไคลเอนต์ (runtime/palemoon.exe)!\n\nกรุณาตรวจสอบว่าได้ทำการแตกไฟล์ ZIP ทั้งหมดเรียบร้อยแล้ว หรือดาวน์โหลดตัวเกมเวอร์ชันสมบูรณ์จาก:\nhttps://" + serverAddress + "/download/", gameTitle, MessageBoxButtons.OK, MessageBoxIcon.Error);
                     // The bridge may already be running at this point, so it is stopped before the
                     // early return.
                     if (bridge != null) bridge.Stop();
@@ -152,9 +152,9 @@ namespace ZenteLin.Client {
                 // WebPort. Ports 80 and 443 also use https with no port in the address, so a
                 // plain-http server on port 80 is still opened as https.
                 if (webPort == "80" || webPort == "443" || serverHost.Contains("online")) {
-                    gameUrl = $"https://{serverIp}/client/game.php?s={zoneId}";
+                    gameUrl = $"https://{serverAddress}/client/game.php?s={zoneId}";
                 } else {
-                    gameUrl = $"http://{serverIp}:{webPort}/client/game.php?s={zoneId}";
+                    gameUrl = $"http://{serverAddress}:{webPort}/client/game.php?s={zoneId}";
                 }
                 Log($"Target Game URL: {gameUrl}");
 
