@@ -62,7 +62,7 @@ public class LaunchTests {
         var output = install.Run("ServerHost=localhost\nWebPort=8080\nZoneId=7\n");
 
         Assert.Equal($"\"-no-remote\" \"-profile\" \"{profile}\" \"http://localhost:8080/client/game.php?s=7\"", output.Single());
-        Assert.Contains("LocalHost mode detected", install.Log);
+        Assert.Matches(@"(?m)^\[\d{4}-\d\d-\d\d \d\d:\d\d:\d\d\.\d{3}\] LocalHost mode detected", install.Log);
         Assert.Equal(new[] { "prefs.js" }, Directory.GetFiles(profile).Select(Path.GetFileName));
     }
 
